@@ -11,6 +11,7 @@ internal class Program
         }
 
         var builder = WebApplication.CreateBuilder(args);
+        var allowedOrigins = builder.Configuration.GetSection("AllowedOrigins").Get<string[]>() ?? [];
 
         builder.Services.AddCors(options =>
         {
@@ -19,7 +20,7 @@ internal class Program
                 policy
                     .AllowAnyHeader()
                     .AllowAnyMethod()
-                    .AllowAnyOrigin();
+                    .WithOrigins(allowedOrigins);
             });
         });
 
@@ -34,7 +35,7 @@ internal class Program
             if (HttpMethods.IsOptions(context.Request.Method))
             {
                 context.Response.Headers["Access-Control-Allow-Origin"] = context.Request.Headers.Origin.Count > 0
-                    ? context.Request.Headers.Origin.ToString()
+                    ? allowedOrigins.Where(origin => origin == context.Request.Headers.Origin).ToArray()
                     : "*";
                 context.Response.Headers["Access-Control-Allow-Methods"] = "GET, OPTIONS";
                 context.Response.Headers["Access-Control-Allow-Headers"] = context.Request.Headers.AccessControlRequestHeaders.Count > 0

@@ -39,6 +39,7 @@ public class EidCard : IDisposable
             NationalNr = identity.GetValueOrDefault((byte)0x06),
             Surname = identity.GetValueOrDefault((byte)0x07),
             FirstNames = identity.GetValueOrDefault((byte)0x08),
+            Nationality = identity.GetValueOrDefault((byte)0x0A),
             DateOfBirth = new DateTime(
                 int.Parse(birthDate[2]),
                 Array.FindIndex(Months, names => names.Contains(birthDate[1])) + 1,

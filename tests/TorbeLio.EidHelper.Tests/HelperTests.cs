@@ -12,6 +12,7 @@ public sealed class HelperFixture : IDisposable
 
     public HelperFixture()
     {
+        Environment.SetEnvironmentVariable("AllowedOrigins__0", "https://app.example");
         Client = _factory.CreateClient();
     }
 
@@ -58,7 +59,7 @@ public class HelperTests(HelperFixture fixture) : IDisposable
     [Fact]
     public async Task ReadEid_ReturnsTheCardInTheReader()
     {
-        InsertCard("14 MEI 1980", "M", "Kerkstraat 12", [0xFF, 0xD8, 0xFF, 0xD9]);
+        InsertCard("14 MEI 1980", "M", "Belg", "Kerkstraat 12 bus 3", [0xFF, 0xD8, 0xFF, 0xD9]);
 
         var response = await fixture.Client.GetStringAsync("/read-eid");
 
@@ -66,7 +67,7 @@ public class HelperTests(HelperFixture fixture) : IDisposable
             """
             {"firstName":"Jan Karel","lastName":"Peeters","fullName":"Jan Karel Peeters","gender":"Male",
             "salutation":"Dhr.","nationalNumber":"80051412345","dateOfBirth":"1980-05-14","nationality":"Belg",
-            "country":"België","addressStreet":"Kerkstraat","houseNumber":"12","zipCode":"2000",
+            "country":"België","addressStreet":"Kerkstraat","houseNumber":"12 bus 3","zipCode":"2000",
             "municipality":"Antwerpen","cardNumber":"592123456789","pictureBase64":"/9j/2Q=="}
             """.ReplaceLineEndings(string.Empty),
             response);
@@ -104,6 +105,23 @@ public class HelperTests(HelperFixture fixture) : IDisposable
     }
 
     [Fact]
+    public async Task ReadEid_FromAnotherOrigin_IsNotShared()
+    {
+        InsertCard("14 MEI 1980", "M", "Belg", "Kerkstraat 12", null);
+
+        foreach (var method in new[] { HttpMethod.Get, HttpMethod.Options })
+        {
+            var request = new HttpRequestMessage(method, "/read-eid");
+            request.Headers.Add("Origin", "https://other.example");
+            request.Headers.Add("Access-Control-Request-Method", "GET");
+
+            var response = await fixture.Client.SendAsync(request);
+
+            Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
+        }
+    }
+
+    [Fact]
     public async Task SecondStart_EndsAtOnce()
     {
         var second = Task.Run(() => typeof(Program).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]));
@@ -114,13 +132,14 @@ public class HelperTests(HelperFixture fixture) : IDisposable
     [Fact]
     public async Task ReadEid_FemaleCardWithGermanDateAndStreetAlone()
     {
-        InsertCard("03.MÄR.1975", "V", "Markt", null);
+        InsertCard("03.MÄR.1975", "V", "Nederlandse", "Markt", null);
 
         var json = await GetJson("/read-eid");
 
         Assert.Equal("Female", json.GetProperty("gender").GetString());
         Assert.Equal("Mevr.", json.GetProperty("salutation").GetString());
         Assert.Equal("1975-03-03", json.GetProperty("dateOfBirth").GetString());
+        Assert.Equal("Nederlandse", json.GetProperty("nationality").GetString());
         Assert.Equal("Markt", json.GetProperty("addressStreet").GetString());
         Assert.Equal(string.Empty, json.GetProperty("houseNumber").GetString());
     }
@@ -138,12 +157,12 @@ public class HelperTests(HelperFixture fixture) : IDisposable
         return string.Join(", ", response.Headers.GetValues(name));
     }
 
-    private void InsertCard(string birthDate, string sex, string streetAndNumber, byte[]? photo)
+    private void InsertCard(string birthDate, string sex, string nationality, string streetAndNumber, byte[]? photo)
     {
         var reader = Directory.CreateDirectory(Path.Combine(_readers, "reader1")).FullName;
         File.WriteAllBytes(Path.Combine(reader, "identity"), Records(
             (0x01, "592123456789"), (0x06, "80051412345"), (0x07, "Peeters"), (0x08, "Jan Karel"),
-            (0x0C, birthDate), (0x0D, sex)));
+            (0x0A, nationality), (0x0C, birthDate), (0x0D, sex)));
         File.WriteAllBytes(Path.Combine(reader, "address"), Records(
             (0x01, streetAndNumber), (0x02, "2000"), (0x03, "Antwerpen")));
 

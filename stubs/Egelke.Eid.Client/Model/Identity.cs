@@ -17,6 +17,8 @@ public class Identity
 
     public string? FirstNames { get; init; }
 
+    public string? Nationality { get; init; }
+
     public DateTime DateOfBirth { get; init; }
 
     public Gender Gender { get; init; }

@@ -8,7 +8,7 @@ namespace TorbeLio.EidHelper.Services;
 public class BeIdToolkitReader : IBeIdReader
 {
     private static readonly Regex HouseNumberRegex = new(
-        @"^(.*?)(?:\s+(\S+))?$",
+        @"^(.*?)(?:\s+(\d\S*(?:\s+(?:bus|bte|boîte|b)\.?\s*\S+)?))?$",
         RegexOptions.Compiled
     );
 
@@ -49,7 +49,7 @@ public class BeIdToolkitReader : IBeIdReader
                 DateOfBirth = identity?.DateOfBirth == null
                     ? null
                     : identity.DateOfBirth.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                Nationality = "Belg",
+                Nationality = identity?.Nationality,
                 Country = "België",
                 AddressStreet = street,
                 HouseNumber = houseNumber,
